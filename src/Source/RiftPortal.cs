@@ -677,6 +677,24 @@ namespace PortalGauntlet
             return mask;
         }
 
+        // the view camera renders the far side's fog and atmosphere even where the player's own
+        // camera leaves them out, so the volumes anchored in AnchorVolumes show through
+        static void EnableAtmosphere(Camera view, Camera source)
+        {
+            var data = view.GetComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
+            if (data == null) return;
+            data.customRenderingSettings = true;
+            SetFrame(ref data.renderingPathCustomFrameSettings, ref data.renderingPathCustomFrameSettingsOverrideMask,
+                UnityEngine.Rendering.HighDefinition.FrameSettingsField.AtmosphericScattering, true);
+            SetFrame(ref data.renderingPathCustomFrameSettings, ref data.renderingPathCustomFrameSettingsOverrideMask,
+                UnityEngine.Rendering.HighDefinition.FrameSettingsField.Volumetrics, true);
+            SetFrame(ref data.renderingPathCustomFrameSettings, ref data.renderingPathCustomFrameSettingsOverrideMask,
+                UnityEngine.Rendering.HighDefinition.FrameSettingsField.ReprojectionForVolumetrics, true);
+            if (_loggedAtmosphere) return;
+            _loggedAtmosphere = true;
+            Plugin.Log.LogInfo("Rift camera renders fog and atmosphere (source camera " + (source != null ? source.name : "none") + ")");
+        }
+
         static void SetFrame(ref UnityEngine.Rendering.HighDefinition.FrameSettings settings,
             ref UnityEngine.Rendering.HighDefinition.FrameSettingsOverrideMask overrides,
             UnityEngine.Rendering.HighDefinition.FrameSettingsField field, bool enabled)

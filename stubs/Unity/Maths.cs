@@ -1,0 +1,665 @@
+// Stand-in for UnityEngine's maths types (Vector2/3/4, Quaternion, Matrix4x4, Mathf, Color, Bounds, Ray, Pose, Rect, Random): written for this mod's stand-in host, not Unity's code.
+using System;
+using System.Globalization;
+
+namespace UnityEngine;
+public struct Vector2 : IEquatable<Vector2>
+{
+    public float x, y;
+    public Vector2(float x, float y) { this.x = x; this.y = y; }
+    public static Vector2 zero => new Vector2(0f, 0f);
+    public static Vector2 one => new Vector2(1f, 1f);
+    public float sqrMagnitude => x * x + y * y;
+    public float magnitude => MathF.Sqrt(x * x + y * y);
+    public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
+    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+    public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
+    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
+    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
+    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
+    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
+    public bool Equals(Vector2 o) => x == o.x && y == o.y;
+    public override bool Equals(object o) => o is Vector2 v && Equals(v);
+    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
+}
+
+public struct Vector3 : IEquatable<Vector3>
+{
+    public float x, y, z;
+    public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
+    public float this[int i]
+    {
+        get { switch (i) { case 0: return x; case 1: return y; case 2: return z; default: throw new IndexOutOfRangeException("Invalid Vector3 index!"); } }
+        set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new IndexOutOfRangeException("Invalid Vector3 index!"); } }
+    }
+    public static Vector3 zero => new Vector3(0f, 0f, 0f);
+    public static Vector3 one => new Vector3(1f, 1f, 1f);
+    public static Vector3 up => new Vector3(0f, 1f, 0f);
+    public static Vector3 down => new Vector3(0f, -1f, 0f);
+    public static Vector3 forward => new Vector3(0f, 0f, 1f);
+    public static Vector3 back => new Vector3(0f, 0f, -1f);
+    public static Vector3 right => new Vector3(1f, 0f, 0f);
+    public static Vector3 left => new Vector3(-1f, 0f, 0f);
+    public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+    public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+    public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
+    public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+    public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
+    public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
+    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
+    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
+    public float sqrMagnitude => x * x + y * y + z * z;
+    public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
+    public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
+    public void Normalize() { this = normalized; }
+    public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+    public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t); }
+    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta)
+    {
+        Vector3 d = target - current;
+        float sq = d.sqrMagnitude;
+        if (sq == 0f || (maxDelta >= 0f && sq <= maxDelta * maxDelta)) return target;
+        return current + d / MathF.Sqrt(sq) * maxDelta;
+    }
+    public static float Angle(Vector3 a, Vector3 b)
+    {
+        float den = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude);
+        if (den < 1e-15f) return 0f;
+        return MathF.Acos(Mathf.Clamp(Dot(a, b) / den, -1f, 1f)) * Mathf.Rad2Deg;
+    }
+    public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+    public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n)
+    {
+        float sq = Dot(n, n);
+        return sq < Mathf.Epsilon ? v : v - n * (Dot(v, n) / sq);
+    }
+    public static Vector3 Project(Vector3 v, Vector3 onNormal)
+    {
+        float sq = Dot(onNormal, onNormal);
+        return sq < Mathf.Epsilon ? zero : onNormal * (Dot(v, onNormal) / sq);
+    }
+    public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
+    public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
+    public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
+    public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
+    public override bool Equals(object o) => o is Vector3 v && Equals(v);
+    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
+    public override string ToString() => ToString(null);
+    public string ToString(string format)
+    {
+        if (string.IsNullOrEmpty(format)) format = "F2";
+        var c = CultureInfo.InvariantCulture;
+        return "(" + x.ToString(format, c) + ", " + y.ToString(format, c) + ", " + z.ToString(format, c) + ")";
+    }
+}
+
+public struct Vector4
+{
+    public float x, y, z, w;
+    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
+    public float this[int i]
+    {
+        get { switch (i) { case 0: return x; case 1: return y; case 2: return z; case 3: return w; default: throw new IndexOutOfRangeException("Invalid Vector4 index!"); } }
+        set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new IndexOutOfRangeException("Invalid Vector4 index!"); } }
+    }
+}
+
+public struct Quaternion : IEquatable<Quaternion>
+{
+    public float x, y, z, w;
+    public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+    public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
+
+    public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
+        a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
+        a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
+        a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
+        a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
+
+    public static Vector3 operator *(Quaternion q, Vector3 p)
+    {
+        float x2 = q.x * 2f, y2 = q.y * 2f, z2 = q.z * 2f;
+        float xx = q.x * x2, yy = q.y * y2, zz = q.z * z2, xy = q.x * y2, xz = q.x * z2, yz = q.y * z2;
+        float wx = q.w * x2, wy = q.w * y2, wz = q.w * z2;
+        return new Vector3(
+            (1f - (yy + zz)) * p.x + (xy - wz) * p.y + (xz + wy) * p.z,
+            (xy + wz) * p.x + (1f - (xx + zz)) * p.y + (yz - wx) * p.z,
+            (xz - wy) * p.x + (yz + wx) * p.y + (1f - (xx + yy)) * p.z);
+    }
+
+    public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - 1e-6f;
+    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
+
+    public static Quaternion AngleAxis(float angle, Vector3 axis)
+    {
+        Vector3 n = axis.normalized;
+        if (n.sqrMagnitude == 0f) return identity;
+        float h = angle * Mathf.Deg2Rad * 0.5f, s = MathF.Sin(h);
+        return new Quaternion(n.x * s, n.y * s, n.z * s, MathF.Cos(h));
+    }
+
+    // Unity applies Z, then X, then Y: q = Y * X * Z.
+    public static Quaternion Euler(float x, float y, float z) =>
+        AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
+    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
+
+    public Vector3 eulerAngles
+    {
+        get
+        {
+            Quaternion q = normalized;
+            float m02 = 2f * (q.x * q.z + q.w * q.y), m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
+            float m10 = 2f * (q.x * q.y + q.w * q.z), m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
+            float m12 = 2f * (q.y * q.z - q.w * q.x);
+            float m00 = 1f - 2f * (q.y * q.y + q.z * q.z), m20 = 2f * (q.x * q.z - q.w * q.y);
+            float sx = Mathf.Clamp(-m12, -1f, 1f), ex, ey, ez;
+            ex = MathF.Asin(sx);
+            if (MathF.Abs(sx) < 0.9999999f) { ey = MathF.Atan2(m02, m22); ez = MathF.Atan2(m10, m11); }
+            else { ey = MathF.Atan2(-m20, m00); ez = 0f; }
+            return new Vector3(Wrap360(ex * Mathf.Rad2Deg), Wrap360(ey * Mathf.Rad2Deg), Wrap360(ez * Mathf.Rad2Deg));
+        }
+        set { this = Euler(value); }
+    }
+
+    static float Wrap360(float a)
+    {
+        a %= 360f;
+        if (a < 0f) a += 360f;
+        return a >= 360f ? 0f : a + 0f; // + 0f turns -0 into 0
+    }
+
+    public static Quaternion Inverse(Quaternion q)
+    {
+        float n = Dot(q, q);
+        if (n == 0f) return identity;
+        return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
+    }
+
+    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
+    public static Quaternion LookRotation(Vector3 forward, Vector3 up)
+    {
+        Vector3 f = forward.normalized;
+        if (f.sqrMagnitude == 0f) return identity;
+        Vector3 r = Vector3.Cross(up, f);
+        if (r.sqrMagnitude < 1e-12f) return FromToRotation(Vector3.forward, f);
+        r = r.normalized;
+        Vector3 u = Vector3.Cross(f, r);
+        return FromMatrix(r.x, u.x, f.x, r.y, u.y, f.y, r.z, u.z, f.z);
+    }
+
+    static Quaternion FromMatrix(float m00, float m01, float m02, float m10, float m11, float m12, float m20, float m21, float m22)
+    {
+        float tr = m00 + m11 + m22;
+        Quaternion q;
+        if (tr > 0f)
+        {
+            float s = MathF.Sqrt(tr + 1f) * 2f;
+            q = new Quaternion((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, 0.25f * s);
+        }
+        else if (m00 > m11 && m00 > m22)
+        {
+            float s = MathF.Sqrt(1f + m00 - m11 - m22) * 2f;
+            q = new Quaternion(0.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s);
+        }
+        else if (m11 > m22)
+        {
+            float s = MathF.Sqrt(1f + m11 - m00 - m22) * 2f;
+            q = new Quaternion((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s);
+        }
+        else
+        {
+            float s = MathF.Sqrt(1f + m22 - m00 - m11) * 2f;
+            q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
+        }
+        return q.normalized;
+    }
+
+    public static float Angle(Quaternion a, Quaternion b)
+    {
+        float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
+        return d > 1f - 1e-6f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
+    }
+
+    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+    {
+        float d = Dot(a, b);
+        if (d < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
+        float wa, wb;
+        if (d > 0.9995f) { wa = 1f - t; wb = t; }
+        else
+        {
+            float th = MathF.Acos(d), s = MathF.Sin(th);
+            wa = MathF.Sin((1f - t) * th) / s; wb = MathF.Sin(t * th) / s;
+        }
+        return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
+    }
+    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
+    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
+    {
+        t = Mathf.Clamp01(t);
+        float s = Dot(a, b) < 0f ? -1f : 1f;
+        return new Quaternion(a.x + (s * b.x - a.x) * t, a.y + (s * b.y - a.y) * t, a.z + (s * b.z - a.z) * t, a.w + (s * b.w - a.w) * t).normalized;
+    }
+    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
+    {
+        float angle = Angle(from, to);
+        if (angle == 0f) return to;
+        return SlerpUnclamped(from, to, MathF.Min(1f, maxDegreesDelta / angle));
+    }
+    public static Quaternion FromToRotation(Vector3 from, Vector3 to)
+    {
+        Vector3 f = from.normalized, t = to.normalized;
+        if (f.sqrMagnitude == 0f || t.sqrMagnitude == 0f) return identity;
+        Vector3 axis = Vector3.Cross(f, t);
+        float d = Mathf.Clamp(Vector3.Dot(f, t), -1f, 1f);
+        if (axis.sqrMagnitude < 1e-12f)
+        {
+            if (d > 0f) return identity;
+            axis = Vector3.Cross(f, Vector3.right);
+            if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross(f, Vector3.up);
+            return AngleAxis(180f, axis);
+        }
+        return AngleAxis(MathF.Acos(d) * Mathf.Rad2Deg, axis);
+    }
+    public Quaternion normalized
+    {
+        get
+        {
+            float m = MathF.Sqrt(Dot(this, this));
+            return m < Mathf.Epsilon ? identity : new Quaternion(x / m, y / m, z / m, w / m);
+        }
+    }
+    public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
+    public override bool Equals(object o) => o is Quaternion q && Equals(q);
+    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
+}
+
+public struct Matrix4x4
+{
+    public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+
+    public float this[int row, int col]
+    {
+        get
+        {
+            switch (row + col * 4)
+            {
+                case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
+                case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
+                case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
+                case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
+                default: throw new IndexOutOfRangeException("Invalid matrix index!");
+            }
+        }
+        set
+        {
+            if ((uint)row > 3 || (uint)col > 3) throw new IndexOutOfRangeException("Invalid matrix index!");
+            switch (row + col * 4)
+            {
+                case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; default: m33 = value; break;
+            }
+        }
+    }
+
+    public static Matrix4x4 zero => default;
+    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+
+    public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+    {
+        var r = new Matrix4x4();
+        for (int i = 0; i < 4; i++)
+            for (int j = 0; j < 4; j++)
+                r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
+        return r;
+    }
+
+    public Vector3 MultiplyPoint(Vector3 p)
+    {
+        float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
+        float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
+        float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
+        float w = 1f / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
+        return new Vector3(x * w, y * w, z * w);
+    }
+    public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+        m00 * p.x + m01 * p.y + m02 * p.z + m03,
+        m10 * p.x + m11 * p.y + m12 * p.z + m13,
+        m20 * p.x + m21 * p.y + m22 * p.z + m23);
+    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+        m00 * v.x + m01 * v.y + m02 * v.z,
+        m10 * v.x + m11 * v.y + m12 * v.z,
+        m20 * v.x + m21 * v.y + m22 * v.z);
+
+    public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+    {
+        Vector3 c0 = q * Vector3.right * s.x, c1 = q * Vector3.up * s.y, c2 = q * Vector3.forward * s.z;
+        return new Matrix4x4
+        {
+            m00 = c0.x, m10 = c0.y, m20 = c0.z,
+            m01 = c1.x, m11 = c1.y, m21 = c1.z,
+            m02 = c2.x, m12 = c2.y, m22 = c2.z,
+            m03 = pos.x, m13 = pos.y, m23 = pos.z, m33 = 1f
+        };
+    }
+
+    public Matrix4x4 inverse
+    {
+        get
+        {
+            // Gauss-Jordan elimination with partial pivoting on [M | I].
+            var a = new double[4, 8];
+            for (int i = 0; i < 4; i++) { for (int j = 0; j < 4; j++) a[i, j] = this[i, j]; a[i, i + 4] = 1.0; }
+            for (int c = 0; c < 4; c++)
+            {
+                int p = c;
+                for (int i = c + 1; i < 4; i++) if (Math.Abs(a[i, c]) > Math.Abs(a[p, c])) p = i;
+                if (a[p, c] == 0.0) return zero;
+                for (int j = 0; j < 8; j++) { double t = a[c, j]; a[c, j] = a[p, j]; a[p, j] = t; }
+                double d = a[c, c];
+                for (int j = 0; j < 8; j++) a[c, j] /= d;
+                for (int i = 0; i < 4; i++)
+                {
+                    if (i == c || a[i, c] == 0.0) continue;
+                    double f = a[i, c];
+                    for (int j = 0; j < 8; j++) a[i, j] -= f * a[c, j];
+                }
+            }
+            var r = new Matrix4x4();
+            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = (float)a[i, j + 4];
+            return r;
+        }
+    }
+
+    public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar) => new Matrix4x4
+    {
+        m00 = 2f * zNear / (right - left), m02 = (right + left) / (right - left),
+        m11 = 2f * zNear / (top - bottom), m12 = (top + bottom) / (top - bottom),
+        m22 = -(zFar + zNear) / (zFar - zNear), m23 = -2f * zFar * zNear / (zFar - zNear),
+        m32 = -1f
+    };
+
+    public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+    {
+        float cot = 1f / MathF.Tan(fov * Mathf.Deg2Rad * 0.5f);
+        return new Matrix4x4
+        {
+            m00 = cot / aspect, m11 = cot,
+            m22 = -(zFar + zNear) / (zFar - zNear), m23 = -2f * zFar * zNear / (zFar - zNear),
+            m32 = -1f
+        };
+    }
+
+    public override string ToString()
+    {
+        var c = CultureInfo.InvariantCulture;
+        var sb = new System.Text.StringBuilder();
+        for (int i = 0; i < 4; i++)
+            sb.AppendFormat(c, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n", this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
+        return sb.ToString();
+    }
+}
+
+public static class Mathf
+{
+    public const float PI = (float)Math.PI;
+    public const float Infinity = float.PositiveInfinity;
+    public const float NegativeInfinity = float.NegativeInfinity;
+    public static readonly float Epsilon = float.Epsilon;
+    public const float Deg2Rad = PI * 2f / 360f;
+    public const float Rad2Deg = 1f / Deg2Rad;
+
+    public static float Sin(float f) => MathF.Sin(f);
+    public static float Cos(float f) => MathF.Cos(f);
+    public static float Tan(float f) => MathF.Tan(f);
+    public static float Asin(float f) => MathF.Asin(f);
+    public static float Acos(float f) => MathF.Acos(f);
+    public static float Atan(float f) => MathF.Atan(f);
+    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
+    public static float Sqrt(float f) => MathF.Sqrt(f);
+    public static float Abs(float f) => Math.Abs(f);
+    public static int Abs(int v) => Math.Abs(v);
+    public static float Min(float a, float b) => a < b ? a : b;
+    public static int Min(int a, int b) => a < b ? a : b;
+    public static float Max(float a, float b) => a > b ? a : b;
+    public static int Max(int a, int b) => a > b ? a : b;
+    public static float Min(params float[] v) { if (v.Length == 0) return 0f; float m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] < m) m = v[i]; return m; }
+    public static int Min(params int[] v) { if (v.Length == 0) return 0; int m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] < m) m = v[i]; return m; }
+    public static float Max(params float[] v) { if (v.Length == 0) return 0f; float m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] > m) m = v[i]; return m; }
+    public static int Max(params int[] v) { if (v.Length == 0) return 0; int m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] > m) m = v[i]; return m; }
+    public static float Pow(float f, float p) => MathF.Pow(f, p);
+    public static float Exp(float p) => MathF.Exp(p);
+    public static float Log(float f) => MathF.Log(f);
+    public static float Floor(float f) => MathF.Floor(f);
+    public static float Ceil(float f) => MathF.Ceiling(f);
+    public static float Round(float f) => MathF.Round(f);
+    public static int FloorToInt(float f) => (int)MathF.Floor(f);
+    public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
+    public static int RoundToInt(float f) => (int)MathF.Round(f);
+    public static float Sign(float f) => f >= 0f ? 1f : -1f;
+    public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
+    public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
+    public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
+    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
+    public static float MoveTowards(float current, float target, float maxDelta) =>
+        Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
+    public static float SmoothStep(float from, float to, float t)
+    {
+        t = Clamp01(t);
+        t = -2f * t * t * t + 3f * t * t;
+        return to * t + from * (1f - t);
+    }
+    public static bool Approximately(float a, float b) =>
+        Math.Abs(b - a) < Max(1e-6f * Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
+    public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
+    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
+    public static float DeltaAngle(float current, float target)
+    {
+        float d = Repeat(target - current, 360f);
+        return d > 180f ? d - 360f : d;
+    }
+    public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
+
+    // 2D gradient noise on an integer lattice with hashed gradients; 0.5 at lattice points.
+    public static float PerlinNoise(float x, float y)
+    {
+        float fx = MathF.Floor(x), fy = MathF.Floor(y);
+        int ix = (int)fx, iy = (int)fy;
+        float dx = x - fx, dy = y - fy;
+        float u = Fade(dx), v = Fade(dy);
+        float n00 = Grad(ix, iy, dx, dy), n10 = Grad(ix + 1, iy, dx - 1f, dy);
+        float n01 = Grad(ix, iy + 1, dx, dy - 1f), n11 = Grad(ix + 1, iy + 1, dx - 1f, dy - 1f);
+        float n = LerpUnclamped(LerpUnclamped(n00, n10, u), LerpUnclamped(n01, n11, u), v);
+        return n * 0.5f + 0.5f;
+    }
+    static float Fade(float t) => t * t * t * (t * (t * 6f - 15f) + 10f);
+    static float Grad(int ix, int iy, float dx, float dy)
+    {
+        uint h = (uint)ix * 0x8da6b343u ^ (uint)iy * 0xd8163841u;
+        h ^= h >> 15; h *= 0x2c1b3c6du; h ^= h >> 12; h *= 0x297a2d39u; h ^= h >> 15;
+        switch (h & 7)
+        {
+            case 0: return dx + dy; case 1: return -dx + dy; case 2: return dx - dy; case 3: return -dx - dy;
+            case 4: return dx; case 5: return -dx; case 6: return dy; default: return -dy;
+        }
+    }
+}
+
+public struct Color : IEquatable<Color>
+{
+    public float r, g, b, a;
+    public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+    public Color(float r, float g, float b) : this(r, g, b, 1f) { }
+    public static Color white => new Color(1f, 1f, 1f, 1f);
+    public static Color black => new Color(0f, 0f, 0f, 1f);
+    public static Color red => new Color(1f, 0f, 0f, 1f);
+    public static Color green => new Color(0f, 1f, 0f, 1f);
+    public static Color blue => new Color(0f, 0f, 1f, 1f);
+    public static Color clear => new Color(0f, 0f, 0f, 0f);
+    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
+    public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
+    public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
+    public static Color cyan => new Color(0f, 1f, 1f, 1f);
+    public static Color magenta => new Color(1f, 0f, 1f, 1f);
+    public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
+    public static Color operator *(float d, Color c) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
+    public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
+    public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
+    public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
+    public static Color operator /(Color c, float d) => new Color(c.r / d, c.g / d, c.b / d, c.a / d);
+    public static bool operator ==(Color x, Color y)
+    {
+        float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a;
+        return dr * dr + dg * dg + db * db + da * da < 1e-10f;
+    }
+    public static bool operator !=(Color x, Color y) => !(x == y);
+    public static Color Lerp(Color x, Color y, float t)
+    {
+        t = Mathf.Clamp01(t);
+        return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
+    }
+    public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
+    public override bool Equals(object o) => o is Color c && Equals(c);
+    public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+}
+
+public struct Bounds
+{
+    Vector3 m_Center, m_Extents;
+    public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
+    public Vector3 center { get => m_Center; set => m_Center = value; }
+    public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
+    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
+    public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
+    public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+    public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
+    public bool Contains(Vector3 p)
+    {
+        Vector3 lo = min, hi = max;
+        return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
+    }
+    public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
+    public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
+    public void Expand(float amount) { amount *= 0.5f; m_Extents += new Vector3(amount, amount, amount); }
+    public bool Intersects(Bounds b)
+    {
+        Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
+        return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
+    }
+    public Vector3 ClosestPoint(Vector3 p)
+    {
+        Vector3 lo = min, hi = max;
+        return new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z));
+    }
+    public bool IntersectRay(Ray ray, out float distance)
+    {
+        distance = 0f;
+        Vector3 lo = min, hi = max, o = ray.origin, d = ray.direction;
+        float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
+        for (int i = 0; i < 3; i++)
+        {
+            if (Math.Abs(d[i]) < 1e-8f)
+            {
+                if (o[i] < lo[i] || o[i] > hi[i]) return false;
+                continue;
+            }
+            float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
+            if (t1 > t2) { float s = t1; t1 = t2; t2 = s; }
+            if (t1 > tmin) tmin = t1;
+            if (t2 < tmax) tmax = t2;
+            if (tmin > tmax) return false;
+        }
+        if (tmax < 0f) return false;
+        distance = Math.Max(tmin, 0f);
+        return true;
+    }
+    public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
+}
+
+public struct Ray
+{
+    Vector3 m_Origin, m_Direction;
+    public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
+    public Vector3 origin { get => m_Origin; set => m_Origin = value; }
+    public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
+    public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
+}
+
+public struct Pose
+{
+    public Vector3 position;
+    public Quaternion rotation;
+    public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
+    public Vector3 forward => rotation * Vector3.forward;
+    public Vector3 up => rotation * Vector3.up;
+    public Vector3 right => rotation * Vector3.right;
+    public static Pose identity => new Pose(Vector3.zero, Quaternion.identity);
+}
+
+public struct Rect
+{
+    public float x, y, width, height;
+    public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+    public float xMin { get => x; set { float xm = xMax; x = value; width = xm - x; } }
+    public float yMin { get => y; set { float ym = yMax; y = value; height = ym - y; } }
+    public float xMax { get => x + width; set => width = value - x; }
+    public float yMax { get => y + height; set => height = value - y; }
+    public Vector2 center { get => new Vector2(x + width / 2f, y + height / 2f); set { x = value.x - width / 2f; y = value.y - height / 2f; } }
+    public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
+    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
+}
+
+public static class Random
+{
+    static System.Random s_Rng = new System.Random();
+    static readonly object s_Lock = new object();
+    public static void InitState(int seed) { lock (s_Lock) s_Rng = new System.Random(seed); }
+    public static float value { get { lock (s_Lock) return s_Rng.Next(0, 16777217) / 16777216f; } }
+    public static float Range(float min, float max) => min + (max - min) * value;
+    public static int Range(int min, int max)
+    {
+        if (min == max) return min;
+        lock (s_Lock) return min < max ? s_Rng.Next(min, max) : s_Rng.Next(max + 1, min + 1);
+    }
+    public static Vector3 insideUnitSphere
+    {
+        get
+        {
+            while (true)
+            {
+                var v = new Vector3(value * 2f - 1f, value * 2f - 1f, value * 2f - 1f);
+                if (v.sqrMagnitude <= 1f) return v;
+            }
+        }
+    }
+    public static Vector3 onUnitSphere
+    {
+        get
+        {
+            while (true)
+            {
+                Vector3 v = insideUnitSphere;
+                float sq = v.sqrMagnitude;
+                if (sq > 1e-6f) return v / MathF.Sqrt(sq);
+            }
+        }
+    }
+}
