@@ -60,6 +60,8 @@ public static class Game
         {
             Console.SetOut(new Tee(Console.Out));
             Chainloader.Start(typeof(StartOfRound).Assembly, typeof(PortalGauntlet.Plugin).Assembly);
+            // The game renders through HDRP every frame.
+            Engine.Render += new HDRenderPipeline().RenderFrame;
         }
         else
         {

@@ -517,7 +517,8 @@ namespace UnityEngine
             foreach (var b in behaviours) if (b.isActiveAndEnabled) Send(b, "Update");
             foreach (var b in behaviours) if (b.isActiveAndEnabled) Send(b, "LateUpdate");
             foreach (var call in Calls.Where(c => c.at <= Time.time).ToList()) { Calls.Remove(call); call.run(); }
-            Render?.Invoke();
+            try { Render?.Invoke(); }
+            catch (Exception e) { Debug.LogException(e); }
             foreach (var doomed in Doomed.Where(d => d.at <= Time.time + 1e-4f).ToList())
             {
                 Doomed.Remove(doomed);
