@@ -30,12 +30,11 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         Vector3 _destination;
-        public float speed = 3.5f, acceleration = 8f, angularSpeed = 120f, stoppingDistance, radius = 0.5f, height = 2f;
-        public bool isStopped, hasPath, updateRotation = true, autoBraking = true;
+        public float speed = 3.5f, stoppingDistance;
+        public bool isStopped, hasPath, updateRotation = true;
         public Vector3 velocity;
         public bool isOnNavMesh => isActiveAndEnabled;
         public Vector3 destination { get => hasPath ? _destination : transform.position; set => SetDestination(value); }
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
 
         public bool SetDestination(Vector3 target)
         {
@@ -71,17 +70,7 @@ namespace UnityEngine.AI
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-
-    public class UnityEvent
-    {
-        readonly List<UnityAction> _calls = new List<UnityAction>();
-        public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
-        public void Invoke() { foreach (var call in _calls.ToArray()) call(); }
-    }
 
     [Serializable]
     public class UnityEvent<T0>

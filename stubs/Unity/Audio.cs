@@ -24,11 +24,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            System.Array.Copy(_data, offsetSamples * channels, data, 0, Mathf.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public class AudioSource : Behaviour
@@ -54,7 +49,6 @@ namespace UnityEngine
         }
 
         public void Stop() { _playing = false; time = 0f; }
-        public void Pause() => _playing = false;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -88,7 +82,7 @@ namespace UnityEngine
 
     public class AudioLowPassFilter : Behaviour
     {
-        public float cutoffFrequency = 5000f, lowpassResonanceQ = 1f;
+        public float cutoffFrequency = 5000f;
     }
 
     public struct Keyframe
@@ -104,14 +98,6 @@ namespace UnityEngine
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
 
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0f;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].time) return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, t));
-            return keys[keys.Length - 1].value;
-        }
     }
 }
 

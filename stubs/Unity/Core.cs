@@ -276,8 +276,6 @@ namespace UnityEngine
             return default;
         }
 
-        public bool CompareTag(string value) => tag == value;
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -294,8 +292,6 @@ namespace UnityEngine
             }
             return go;
         }
-
-        public static GameObject Find(string name) => All.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 
     public class Component : Object
@@ -308,7 +304,6 @@ namespace UnityEngine
         public bool CompareTag(string value) => gameObject.tag == value;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
@@ -366,11 +361,7 @@ namespace UnityEngine
         }
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public void Invoke(string methodName, float time) => Engine.Later(time, () => Engine.Send(this, methodName));
-        public static void print(object message) => Debug.Log(message);
-    }
+    public class MonoBehaviour : Behaviour { }
 
     public class ScriptableObject : Object
     {
@@ -411,7 +402,6 @@ namespace UnityEngine
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -457,8 +447,6 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
-        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
         public bool IsChildOf(Transform other) => other != null && (this == other || _parent != null && _parent.IsChildOf(other));
 
         public Transform Find(string n)
@@ -475,7 +463,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, deltaTime = 0.02f, timeSinceLevelLoad, unscaledDeltaTime = 0.02f, realtimeSinceStartup, fixedDeltaTime = 0.02f, timeScale = 1f;
+        public static float time, deltaTime = 0.02f, timeSinceLevelLoad;
         public static int frameCount;
     }
 
@@ -484,7 +472,6 @@ namespace UnityEngine
     {
         public static event Action Render;
         static readonly List<(Object obj, float at)> Doomed = new List<(Object, float)>();
-        static readonly List<(float at, Action run)> Calls = new List<(float, Action)>();
         static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
         // A new scene: every root object not kept with DontDestroyOnLoad goes; Time runs on.
@@ -493,19 +480,16 @@ namespace UnityEngine
             foreach (var go in GameObject.All.ToArray())
                 if (go.transform.parent == null && !go.keptOnLoad) Object.DestroyImmediate(go);
             Doomed.Clear();
-            Calls.Clear();
             Time.timeSinceLevelLoad = 0f;
         }
 
         internal static void DestroyLater(Object obj, float at) => Doomed.Add((obj, at));
-        internal static void Later(float delay, Action run) => Calls.Add((Time.time + delay, run));
 
         public static void Step(float deltaTime)
         {
-            Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
+            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.timeSinceLevelLoad += deltaTime;
-            Time.realtimeSinceStartup += deltaTime;
             Time.frameCount++;
 
             var behaviours = GameObject.All.ToArray().Where(g => g.activeInHierarchy)
@@ -516,7 +500,6 @@ namespace UnityEngine
             Physics.RunTriggers();
             foreach (var b in behaviours) if (b.isActiveAndEnabled) Send(b, "Update");
             foreach (var b in behaviours) if (b.isActiveAndEnabled) Send(b, "LateUpdate");
-            foreach (var call in Calls.Where(c => c.at <= Time.time).ToList()) { Calls.Remove(call); call.run(); }
             try { Render?.Invoke(); }
             catch (Exception e) { Debug.LogException(e); }
             foreach (var doomed in Doomed.Where(d => d.at <= Time.time + 1e-4f).ToList())
@@ -545,9 +528,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Unity warning] " + message);
-        public static void LogError(object message) => Console.WriteLine("[Unity error] " + message);
         public static void LogException(Exception e) => Console.WriteLine("[Unity exception] " + e);
     }
 
@@ -565,11 +545,7 @@ namespace UnityEngine
             Names[11] = "Colliders"; Names[14] = "MapRadar"; Names[19] = "Enemies"; Names[22] = "ScanNode";
             Names[23] = "HelmetVisor"; Names[26] = "PlaceableShipObjects";
         }
-        public int value;
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => Names[layer] ?? "";
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
@@ -591,15 +567,4 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public class SerializeField : Attribute { }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public class HideInInspector : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class SpaceAttribute : Attribute { public SpaceAttribute(float height = 8f) { } }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public class CreateAssetMenuAttribute : Attribute { public string menuName, fileName; }
 }

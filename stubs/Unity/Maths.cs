@@ -78,17 +78,6 @@ public struct Vector3 : IEquatable<Vector3>
         return MathF.Acos(Mathf.Clamp(Dot(a, b) / den, -1f, 1f)) * Mathf.Rad2Deg;
     }
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n)
-    {
-        float sq = Dot(n, n);
-        return sq < Mathf.Epsilon ? v : v - n * (Dot(v, n) / sq);
-    }
-    public static Vector3 Project(Vector3 v, Vector3 onNormal)
-    {
-        float sq = Dot(onNormal, onNormal);
-        return sq < Mathf.Epsilon ? zero : onNormal * (Dot(v, onNormal) / sq);
-    }
-    public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
     public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
@@ -103,17 +92,6 @@ public struct Vector3 : IEquatable<Vector3>
     }
 }
 
-public struct Vector4
-{
-    public float x, y, z, w;
-    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-    public float this[int i]
-    {
-        get { switch (i) { case 0: return x; case 1: return y; case 2: return z; case 3: return w; default: throw new IndexOutOfRangeException("Invalid Vector4 index!"); } }
-        set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new IndexOutOfRangeException("Invalid Vector4 index!"); } }
-    }
-}
 
 public struct Quaternion : IEquatable<Quaternion>
 {
@@ -232,32 +210,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return d > 1f - 1e-6f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
     }
 
-    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        float d = Dot(a, b);
-        if (d < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
-        float wa, wb;
-        if (d > 0.9995f) { wa = 1f - t; wb = t; }
-        else
-        {
-            float th = MathF.Acos(d), s = MathF.Sin(th);
-            wa = MathF.Sin((1f - t) * th) / s; wb = MathF.Sin(t * th) / s;
-        }
-        return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
-    }
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        float s = Dot(a, b) < 0f ? -1f : 1f;
-        return new Quaternion(a.x + (s * b.x - a.x) * t, a.y + (s * b.y - a.y) * t, a.z + (s * b.z - a.z) * t, a.w + (s * b.w - a.w) * t).normalized;
-    }
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-    {
-        float angle = Angle(from, to);
-        if (angle == 0f) return to;
-        return SlerpUnclamped(from, to, MathF.Min(1f, maxDegreesDelta / angle));
-    }
     public static Quaternion FromToRotation(Vector3 from, Vector3 to)
     {
         Vector3 f = from.normalized, t = to.normalized;
@@ -337,26 +289,7 @@ public struct Matrix4x4
         float w = 1f / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
         return new Vector3(x * w, y * w, z * w);
     }
-    public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
-        m00 * p.x + m01 * p.y + m02 * p.z + m03,
-        m10 * p.x + m11 * p.y + m12 * p.z + m13,
-        m20 * p.x + m21 * p.y + m22 * p.z + m23);
-    public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 
-    public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
-    {
-        Vector3 c0 = q * Vector3.right * s.x, c1 = q * Vector3.up * s.y, c2 = q * Vector3.forward * s.z;
-        return new Matrix4x4
-        {
-            m00 = c0.x, m10 = c0.y, m20 = c0.z,
-            m01 = c1.x, m11 = c1.y, m21 = c1.z,
-            m02 = c2.x, m12 = c2.y, m22 = c2.z,
-            m03 = pos.x, m13 = pos.y, m23 = pos.z, m33 = 1f
-        };
-    }
 
     public Matrix4x4 inverse
     {
@@ -429,7 +362,6 @@ public static class Mathf
     public static float Tan(float f) => MathF.Tan(f);
     public static float Asin(float f) => MathF.Asin(f);
     public static float Acos(float f) => MathF.Acos(f);
-    public static float Atan(float f) => MathF.Atan(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
@@ -444,11 +376,7 @@ public static class Mathf
     public static int Max(params int[] v) { if (v.Length == 0) return 0; int m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] > m) m = v[i]; return m; }
     public static float Pow(float f, float p) => MathF.Pow(f, p);
     public static float Exp(float p) => MathF.Exp(p);
-    public static float Log(float f) => MathF.Log(f);
     public static float Floor(float f) => MathF.Floor(f);
-    public static float Ceil(float f) => MathF.Ceiling(f);
-    public static float Round(float f) => MathF.Round(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -457,7 +385,6 @@ public static class Mathf
     public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
     public static float MoveTowards(float current, float target, float maxDelta) =>
         Math.Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
     public static float SmoothStep(float from, float to, float t)
@@ -466,16 +393,6 @@ public static class Mathf
         t = -2f * t * t * t + 3f * t * t;
         return to * t + from * (1f - t);
     }
-    public static bool Approximately(float a, float b) =>
-        Math.Abs(b - a) < Max(1e-6f * Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-    public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
-    public static float DeltaAngle(float current, float target)
-    {
-        float d = Repeat(target - current, 360f);
-        return d > 180f ? d - 360f : d;
-    }
-    public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
 
     // 2D gradient noise on an integer lattice with hashed gradients; 0.5 at lattice points.
     public static float PerlinNoise(float x, float y)
@@ -509,15 +426,6 @@ public struct Color : IEquatable<Color>
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f, 1f);
-    public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-    public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
-    public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-    public static Color cyan => new Color(0f, 1f, 1f, 1f);
-    public static Color magenta => new Color(1f, 0f, 1f, 1f);
     public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
     public static Color operator *(float d, Color c) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
     public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
@@ -558,38 +466,10 @@ public struct Bounds
     }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
-    public void Expand(float amount) { amount *= 0.5f; m_Extents += new Vector3(amount, amount, amount); }
     public bool Intersects(Bounds b)
     {
         Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
         return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-    }
-    public Vector3 ClosestPoint(Vector3 p)
-    {
-        Vector3 lo = min, hi = max;
-        return new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z));
-    }
-    public bool IntersectRay(Ray ray, out float distance)
-    {
-        distance = 0f;
-        Vector3 lo = min, hi = max, o = ray.origin, d = ray.direction;
-        float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
-        for (int i = 0; i < 3; i++)
-        {
-            if (Math.Abs(d[i]) < 1e-8f)
-            {
-                if (o[i] < lo[i] || o[i] > hi[i]) return false;
-                continue;
-            }
-            float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
-            if (t1 > t2) { float s = t1; t1 = t2; t2 = s; }
-            if (t1 > tmin) tmin = t1;
-            if (t2 < tmax) tmax = t2;
-            if (tmin > tmax) return false;
-        }
-        if (tmax < 0f) return false;
-        distance = Math.Max(tmin, 0f);
-        return true;
     }
     public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
 }
@@ -600,7 +480,6 @@ public struct Ray
     public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
     public Vector3 origin { get => m_Origin; set => m_Origin = value; }
     public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-    public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
 }
 
 public struct Pose
@@ -608,58 +487,23 @@ public struct Pose
     public Vector3 position;
     public Quaternion rotation;
     public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-    public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 up => rotation * Vector3.up;
-    public Vector3 right => rotation * Vector3.right;
-    public static Pose identity => new Pose(Vector3.zero, Quaternion.identity);
 }
 
 public struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public float xMin { get => x; set { float xm = xMax; x = value; width = xm - x; } }
-    public float yMin { get => y; set { float ym = yMax; y = value; height = ym - y; } }
-    public float xMax { get => x + width; set => width = value - x; }
-    public float yMax { get => y + height; set => height = value - y; }
-    public Vector2 center { get => new Vector2(x + width / 2f, y + height / 2f); set { x = value.x - width / 2f; y = value.y - height / 2f; } }
-    public Vector2 size { get => new Vector2(width, height); set { width = value.x; height = value.y; } }
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
 }
 
 public static class Random
 {
     static System.Random s_Rng = new System.Random();
     static readonly object s_Lock = new object();
-    public static void InitState(int seed) { lock (s_Lock) s_Rng = new System.Random(seed); }
     public static float value { get { lock (s_Lock) return s_Rng.Next(0, 16777217) / 16777216f; } }
     public static float Range(float min, float max) => min + (max - min) * value;
     public static int Range(int min, int max)
     {
         if (min == max) return min;
         lock (s_Lock) return min < max ? s_Rng.Next(min, max) : s_Rng.Next(max + 1, min + 1);
-    }
-    public static Vector3 insideUnitSphere
-    {
-        get
-        {
-            while (true)
-            {
-                var v = new Vector3(value * 2f - 1f, value * 2f - 1f, value * 2f - 1f);
-                if (v.sqrMagnitude <= 1f) return v;
-            }
-        }
-    }
-    public static Vector3 onUnitSphere
-    {
-        get
-        {
-            while (true)
-            {
-                Vector3 v = insideUnitSphere;
-                float sq = v.sqrMagnitude;
-                if (sq > 1e-6f) return v / MathF.Sqrt(sq);
-            }
-        }
     }
 }

@@ -10,7 +10,7 @@ namespace Unity.Netcode
     {
         public static NetworkManager Singleton { get; private set; }
         public readonly NetworkSpawnManager SpawnManager = new NetworkSpawnManager();
-        public bool IsServer = true, IsHost = true, IsClient = true, IsListening = true;
+        public bool IsServer = true;
         public ulong LocalClientId;
 
         void Awake() { Singleton = this; }
@@ -57,27 +57,14 @@ namespace Unity.Netcode
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public bool IsOwner => NetworkObject != null ? NetworkObject.IsOwner : IsServer;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
-        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public virtual void OnDestroy() { }
-        public virtual void OnNetworkSpawn() { }
-    }
-
-    public enum RpcDelivery { Reliable, Unreliable }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ServerRpcAttribute : Attribute
-    {
-        public bool RequireOwnership = true;
-        public RpcDelivery Delivery;
     }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : Attribute
-    {
-        public RpcDelivery Delivery;
-    }
+    public class ServerRpcAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ClientRpcAttribute : Attribute { }
 }
 
 namespace Unity.Netcode.Components
@@ -88,13 +75,6 @@ namespace Unity.Netcode.Components
 namespace TMPro
 {
     public class TMP_InputField : MonoBehaviour
-    {
-        public string text = "";
-        public int caretPosition;
-        public readonly UnityEngine.Events.UnityEvent<string> onValueChanged = new UnityEngine.Events.UnityEvent<string>();
-    }
-
-    public class TextMeshProUGUI : MonoBehaviour
     {
         public string text = "";
     }

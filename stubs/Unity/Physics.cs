@@ -11,9 +11,8 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true, detectCollisions = true;
-        public float mass = 1f, drag, angularDrag;
-        public Vector3 velocity, angularVelocity;
+        public bool isKinematic, useGravity = true;
+        public float mass = 1f;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
     }
@@ -92,11 +91,7 @@ namespace UnityEngine
         public CapsuleCollider() { localSize = new Vector3(1f, 2f, 1f); }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh;
-        public bool convex;
-    }
+    public class MeshCollider : Collider { }
 
     public struct RaycastHit
     {
@@ -104,7 +99,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public static class Physics

@@ -7,14 +7,12 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGB24 = 3 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror }
-    public enum FilterMode { Point, Bilinear, Trilinear }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9 }
     [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
     public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
     public enum LightShadows { None, Hard, Soft }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public class Shader : Object
     {
@@ -74,7 +72,6 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 value) => _values[name + "_ST.offset"] = value;
         public string[] GetTexturePropertyNames() => (shader?.properties ?? new string[0]).Where(p => p.EndsWith("Map")).Append("_MainTex").ToArray();
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
@@ -91,13 +88,11 @@ namespace UnityEngine
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public TextureWrapMode wrapMode;
-        public FilterMode filterMode = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
     {
         Color[] _pixels;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
@@ -106,7 +101,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -130,8 +124,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture;
-        public Rect rect;
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
     }
 
     public class Mesh : Object
@@ -151,7 +144,6 @@ namespace UnityEngine
             foreach (var v in vertices) bounds.Encapsulate(v);
         }
 
-        public void RecalculateNormals() { }
         public void RecalculateTangents() { }
     }
 
@@ -187,8 +179,6 @@ namespace UnityEngine
         public float depth, nearClipPlane = 0.3f, farClipPlane = 1000f, fieldOfView = 60f, aspect = 16f / 9f;
         public int cullingMask = -1;
         public RenderTexture targetTexture;
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
-        public Color backgroundColor;
         Matrix4x4? _projection;
 
         public static Camera main => allCameras.FirstOrDefault(c => c.CompareTag("MainCamera"));
@@ -200,8 +190,6 @@ namespace UnityEngine
             set => _projection = value;
         }
 
-        public void ResetProjectionMatrix() => _projection = null;
-
         public void CopyFrom(Camera other)
         {
             depth = other.depth;
@@ -211,8 +199,6 @@ namespace UnityEngine
             aspect = other.aspect;
             cullingMask = other.cullingMask;
             targetTexture = other.targetTexture;
-            clearFlags = other.clearFlags;
-            backgroundColor = other.backgroundColor;
             _projection = other._projection;
             enabled = other.enabled;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
@@ -222,7 +208,7 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public Color color = Color.white;
-        public float intensity = 1f, range = 10f, spotAngle = 30f;
+        public float intensity = 1f, range = 10f;
         public LightType type = LightType.Point;
         public LightShadows shadows;
     }
@@ -236,11 +222,8 @@ namespace UnityEngine
         public readonly VelocityOverLifetimeModule velocityOverLifetime = new VelocityOverLifetimeModule();
         public readonly SizeOverLifetimeModule sizeOverLifetime = new SizeOverLifetimeModule();
         public int emitted;
-        public bool isPlaying = true;
 
         public void Emit(int count) => emitted += count;
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
 
         public struct MinMaxCurve
         {
@@ -309,8 +292,7 @@ namespace UnityEngine.Rendering
 
     public class Volume : Behaviour
     {
-        public float weight = 1f, priority;
-        public bool isGlobal = true;
+        public float weight = 1f;
     }
 
     public static class RenderPipelineManager
