@@ -139,12 +139,10 @@ namespace BepInEx.Logging
             Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -289,10 +287,6 @@ namespace BepInEx.Configuration
             {
                 float[] n = Number.Matches(text).Cast<Match>().Select(m => float.Parse(m.Value, CultureInfo.InvariantCulture)).ToArray();
                 return new Vector3(n[0], n[1], n[2]);
-            }
-            if (type.IsEnum)
-            {
-                return Enum.Parse(type, text, true);
             }
             if (type == typeof(bool))
             {

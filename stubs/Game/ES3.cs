@@ -82,7 +82,6 @@ public static class ES3
             float[] n = text.Split(',').Select(p => float.Parse(p, CultureInfo.InvariantCulture)).ToArray();
             return new Vector3(n[0], n[1], n[2]);
         }
-        if (type.IsEnum) return Enum.Parse(type, text);
         return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
     }
 }

@@ -31,7 +31,7 @@ namespace UnityEngine.AI
     {
         Vector3 _destination;
         public float speed = 3.5f, stoppingDistance;
-        public bool isStopped, hasPath, updateRotation = true;
+        public bool isStopped, hasPath;
         public Vector3 velocity;
         public bool isOnNavMesh => isActiveAndEnabled;
         public Vector3 destination { get => hasPath ? _destination : transform.position; set => SetDestination(value); }
@@ -63,7 +63,7 @@ namespace UnityEngine.AI
             velocity = step / Mathf.Max(Time.deltaTime, 1e-4f);
             transform.position = to;
             step.y = 0f;
-            if (updateRotation && step.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.LookRotation(step);
+            if (step.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.LookRotation(step);
         }
     }
 }
@@ -77,8 +77,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T0 arg0) { foreach (var call in _calls.ToArray()) call(arg0); }
     }
 }

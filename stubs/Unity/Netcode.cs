@@ -29,7 +29,6 @@ namespace Unity.Netcode
         public ulong NetworkObjectId, OwnerClientId;
         public bool IsSpawned, DestroyWithScene, AutoObjectParentSync = true;
         public bool IsOwner => NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
-        public uint PrefabHash => GlobalObjectIdHash;
 
         public void Spawn(bool destroyWithScene = false)
         {

@@ -73,7 +73,6 @@ namespace UnityEngine
         public string[] GetTexturePropertyNames() => (shader?.properties ?? new string[0]).Where(p => p.EndsWith("Map")).Append("_MainTex").ToArray();
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public string[] shaderKeywords
