@@ -34,7 +34,6 @@ public static class Game
 
     static int _games;
     static string _saveFile;
-    static readonly Dictionary<Component, int> Places = new Dictionary<Component, int>();
 
     public static void Main()
     {
@@ -77,7 +76,6 @@ public static class Game
                 plugin.Instance.Config.Reload();
             }
         }
-        Places.Clear();
         Engine.LoadLevel();
         BuildLevel();
         if (load)
@@ -150,6 +148,8 @@ public static class Game
         Player = MakePlayer("Host", new Vector3(0f, 0f, -2f), 0f, true);
         Crewmate = MakePlayer("Crewmate", new Vector3(4f, 0f, 16f), 180f, false);
         round.allPlayerScripts = new[] { Player, Crewmate };
+        Place(Player);
+        Place(Crewmate);
         round.localPlayerController = Player;
         round.audioListener = Player.gameplayCamera.GetComponent<AudioListener>();
     }
@@ -239,22 +239,22 @@ public static class Game
         return clip;
     }
 
-    // One frame: the place flags follow where players and monsters stand, as the game's triggers
-    // would, set when they step from one place to another.
+    // One frame: the players' ship-room flags follow the ship's room bounds, as the game's own check does.
     public static void Frame()
     {
-        foreach (PlayerControllerB p in Round.allPlayerScripts) Place(p);
-        foreach (EnemyAI e in RoundManager.Instance.SpawnedEnemies) Place(e);
+        foreach (PlayerControllerB p in Round.allPlayerScripts)
+        {
+            p.isInHangarShipRoom = p.isInElevator = Round.shipInnerRoomBounds.bounds.Contains(p.transform.position + Vector3.up * 0.5f);
+        }
         Engine.Step(FrameTime);
     }
 
-    // Places: 1 the ship's room, 2 the facility inside, 0 outside.
+    // Where the example puts someone, it sets the place flags that the game's entrances and spawns
+    // would; a rift crossing leaves them to the mod. Places: 1 the ship's room, 2 the facility inside, 0 outside.
     static void Place(Component who)
     {
         Vector3 at = who.transform.position + Vector3.up * 0.5f;
         int zone = Round.shipInnerRoomBounds.bounds.Contains(at) ? 1 : FacilityInside.Contains(at) ? 2 : 0;
-        if (Places.TryGetValue(who, out int was) && was == zone) return;
-        Places[who] = zone;
         if (who is PlayerControllerB p)
         {
             p.isInHangarShipRoom = p.isInElevator = zone == 1;
@@ -316,6 +316,7 @@ public static class Game
             case "goto":
                 Player.TeleportPlayer(V(a, 1), true, F(a, 4));
                 Player.gameplayCamera.transform.localEulerAngles = new Vector3(F(a, 5), 0f, 0f);
+                Place(Player);
                 break;
             case "walk":
                 Walk(F(a, 1));
@@ -351,6 +352,7 @@ public static class Game
                 break;
             case "crew":
                 Crewmate.TeleportPlayer(V(a, 1));
+                Place(Crewmate);
                 break;
             case "wait":
                 Frames(F(a, 1));

@@ -35,7 +35,7 @@ public class PursuitTests : Level
     public void AMonsterStillShortOfTheDoorwayWhenItsChaseRunsOutGivesUp()
     {
         Open();
-        Do("enemy snail 3 0 5 chase");
+        Do("enemy snail 3 0 8 chase");
         EnemyAI snail = Monster("snail");
         snail.agent.speed = 0.3f;
         Do("walk 4.6", "wait 10");

@@ -109,6 +109,9 @@ public class RiftTests : Level
         Assert.True(Player.isInsideFactory);
         Assert.False(Player.isInHangarShipRoom);
         Assert.True(Held.isInFactory);
+
+        Do("wait 1", "goto 0 -50 73.4 0", "walk 1.5");
+        Assert.True(Player.isInHangarShipRoom && !Player.isInsideFactory && !Held.isInFactory);
     }
 
     [Fact]

@@ -17,7 +17,7 @@ namespace LethalLib
 
 namespace LethalLib.Modules
 {
-    public enum StoreType { None, ShipUpgrade, Decor }
+    public enum StoreType { None, ShipUpgrade }
 
     public static class Items
     {

@@ -138,7 +138,7 @@ public class ManualCameraRenderer : MonoBehaviour
     }
 }
 
-public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
+public enum LevelWeatherType { None = -1, Rainy = 1 }
 
 [Serializable]
 public class WeatherEffect

@@ -39,10 +39,6 @@ public class CompatibleNoun
     public TerminalKeyword noun;
     public TerminalNode result;
 
-    public CompatibleNoun()
-    {
-    }
-
     public CompatibleNoun(TerminalKeyword noun, TerminalNode result)
     {
         this.noun = noun;

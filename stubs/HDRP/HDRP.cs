@@ -48,13 +48,9 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public enum FrameSettingsField
     {
-        OpaqueObjects = 2,
-        TransparentObjects = 3,
-        ShadowMaps = 20,
         AtmosphericScattering = 27,
         Volumetrics = 28,
         ReprojectionForVolumetrics = 29,
-        SkyReflection = 41,
     }
 
     public struct BitArray128
@@ -102,8 +98,8 @@ namespace UnityEngine.Rendering.HighDefinition
         }
     }
 
-    public enum HDLightTypeAndShape { Point, BoxSpot, PyramidSpot, ConeSpot, Directional, RectangleArea, TubeArea, DiscArea }
-    public enum LightUnit { Lumen, Candela, Lux, Nits, Ev100 }
+    public enum HDLightTypeAndShape { Point, RectangleArea = 5 }
+    public enum LightUnit { Lumen }
 
     public class HDAdditionalLightData : MonoBehaviour
     {

@@ -34,7 +34,7 @@ namespace UnityEngine.AI
         public bool isStopped, hasPath;
         public Vector3 velocity;
         public bool isOnNavMesh => isActiveAndEnabled;
-        public Vector3 destination { get => hasPath ? _destination : transform.position; set => SetDestination(value); }
+        public Vector3 destination => hasPath ? _destination : transform.position;
 
         public bool SetDestination(Vector3 target)
         {

@@ -6,8 +6,8 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public enum AudioRolloffMode { Linear = 1, Custom }
+    public enum AudioSourceCurveType { CustomRolloff }
 
     public class AudioClip : Object
     {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's maths types (Vector2/3/4, Quaternion, Matrix4x4, Mathf, Color, Bounds, Ray, Pose, Rect, Random): written for this mod's stand-in host, not Unity's code.
+// Stand-in for UnityEngine's maths types (Vector2/3, Quaternion, Matrix4x4, Mathf, Color, Bounds, Ray, Pose, Rect, Random): written for this mod's stand-in host, not Unity's code.
 using System;
 using System.Globalization;
 
@@ -9,17 +9,9 @@ public struct Vector2 : IEquatable<Vector2>
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new Vector2(0f, 0f);
     public static Vector2 one => new Vector2(1f, 1f);
-    public float sqrMagnitude => x * x + y * y;
     public float magnitude => MathF.Sqrt(x * x + y * y);
-    public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
     public bool Equals(Vector2 o) => x == o.x && y == o.y;
@@ -32,7 +24,6 @@ public struct Vector3 : IEquatable<Vector3>
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
     public float this[int i]
     {
         get { switch (i) { case 0: return x; case 1: return y; case 2: return z; default: throw new IndexOutOfRangeException("Invalid Vector3 index!"); } }
@@ -45,12 +36,10 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
     public static Vector3 back => new Vector3(0f, 0f, -1f);
     public static Vector3 right => new Vector3(1f, 0f, 0f);
-    public static Vector3 left => new Vector3(-1f, 0f, 0f);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -117,8 +106,6 @@ public struct Quaternion : IEquatable<Quaternion>
     }
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - 1e-6f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {
@@ -148,7 +135,6 @@ public struct Quaternion : IEquatable<Quaternion>
             else { ey = MathF.Atan2(-m20, m00); ez = 0f; }
             return new Vector3(Wrap360(ex * Mathf.Rad2Deg), Wrap360(ey * Mathf.Rad2Deg), Wrap360(ez * Mathf.Rad2Deg));
         }
-        set { this = Euler(value); }
     }
 
     static float Wrap360(float a)
@@ -204,12 +190,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return q.normalized;
     }
 
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-        return d > 1f - 1e-6f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-
     public static Quaternion FromToRotation(Vector3 from, Vector3 to)
     {
         Vector3 f = from.normalized, t = to.normalized;
@@ -236,50 +216,11 @@ public struct Quaternion : IEquatable<Quaternion>
     public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
     public override bool Equals(object o) => o is Quaternion q && Equals(q);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }
 
 public struct Matrix4x4
 {
     public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-
-    public float this[int row, int col]
-    {
-        get
-        {
-            switch (row + col * 4)
-            {
-                case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
-                case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
-                case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
-                case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
-                default: throw new IndexOutOfRangeException("Invalid matrix index!");
-            }
-        }
-        set
-        {
-            if ((uint)row > 3 || (uint)col > 3) throw new IndexOutOfRangeException("Invalid matrix index!");
-            switch (row + col * 4)
-            {
-                case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
-                case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
-                case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
-                case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; default: m33 = value; break;
-            }
-        }
-    }
-
-    public static Matrix4x4 zero => default;
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
-
-    public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
-    {
-        var r = new Matrix4x4();
-        for (int i = 0; i < 4; i++)
-            for (int j = 0; j < 4; j++)
-                r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
-        return r;
-    }
 
     public Vector3 MultiplyPoint(Vector3 p)
     {
@@ -288,35 +229,6 @@ public struct Matrix4x4
         float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
         float w = 1f / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
         return new Vector3(x * w, y * w, z * w);
-    }
-
-
-    public Matrix4x4 inverse
-    {
-        get
-        {
-            // Gauss-Jordan elimination with partial pivoting on [M | I].
-            var a = new double[4, 8];
-            for (int i = 0; i < 4; i++) { for (int j = 0; j < 4; j++) a[i, j] = this[i, j]; a[i, i + 4] = 1.0; }
-            for (int c = 0; c < 4; c++)
-            {
-                int p = c;
-                for (int i = c + 1; i < 4; i++) if (Math.Abs(a[i, c]) > Math.Abs(a[p, c])) p = i;
-                if (a[p, c] == 0.0) return zero;
-                for (int j = 0; j < 8; j++) { double t = a[c, j]; a[c, j] = a[p, j]; a[p, j] = t; }
-                double d = a[c, c];
-                for (int j = 0; j < 8; j++) a[c, j] /= d;
-                for (int i = 0; i < 4; i++)
-                {
-                    if (i == c || a[i, c] == 0.0) continue;
-                    double f = a[i, c];
-                    for (int j = 0; j < 8; j++) a[i, j] -= f * a[c, j];
-                }
-            }
-            var r = new Matrix4x4();
-            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = (float)a[i, j + 4];
-            return r;
-        }
     }
 
     public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar) => new Matrix4x4
@@ -337,46 +249,24 @@ public struct Matrix4x4
             m32 = -1f
         };
     }
-
-    public override string ToString()
-    {
-        var c = CultureInfo.InvariantCulture;
-        var sb = new System.Text.StringBuilder();
-        for (int i = 0; i < 4; i++)
-            sb.AppendFormat(c, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n", this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
-        return sb.ToString();
-    }
 }
 
 public static class Mathf
 {
     public const float PI = (float)Math.PI;
     public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public static readonly float Epsilon = float.Epsilon;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
 
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
-    public static float Tan(float f) => MathF.Tan(f);
-    public static float Asin(float f) => MathF.Asin(f);
-    public static float Acos(float f) => MathF.Acos(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-    public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int v) => Math.Abs(v);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(params float[] v) { if (v.Length == 0) return 0f; float m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] < m) m = v[i]; return m; }
-    public static int Min(params int[] v) { if (v.Length == 0) return 0; int m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] < m) m = v[i]; return m; }
-    public static float Max(params float[] v) { if (v.Length == 0) return 0f; float m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] > m) m = v[i]; return m; }
-    public static int Max(params int[] v) { if (v.Length == 0) return 0; int m = v[0]; for (int i = 1; i < v.Length; i++) if (v[i] > m) m = v[i]; return m; }
-    public static float Pow(float f, float p) => MathF.Pow(f, p);
     public static float Exp(float p) => MathF.Exp(p);
-    public static float Floor(float f) => MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -427,11 +317,6 @@ public struct Color : IEquatable<Color>
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-    public static Color operator *(float d, Color c) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-    public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator /(Color c, float d) => new Color(c.r / d, c.g / d, c.b / d, c.a / d);
     public static bool operator ==(Color x, Color y)
     {
         float dr = x.r - y.r, dg = x.g - y.g, db = x.b - y.b, da = x.a - y.a;
@@ -446,18 +331,15 @@ public struct Color : IEquatable<Color>
     public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
     public override bool Equals(object o) => o is Color c && Equals(c);
     public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }
 
 public struct Bounds
 {
     Vector3 m_Center, m_Extents;
     public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
-    public Vector3 center { get => m_Center; set => m_Center = value; }
-    public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-    public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-    public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+    public Vector3 center => m_Center;
+    public Vector3 min => m_Center - m_Extents;
+    public Vector3 max => m_Center + m_Extents;
     public void SetMinMax(Vector3 min, Vector3 max) { m_Extents = (max - min) * 0.5f; m_Center = min + m_Extents; }
     public bool Contains(Vector3 p)
     {
@@ -465,21 +347,19 @@ public struct Bounds
         return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
     }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-    public void Encapsulate(Bounds b) { Encapsulate(b.center - b.extents); Encapsulate(b.center + b.extents); }
     public bool Intersects(Bounds b)
     {
         Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
         return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
     }
-    public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
 }
 
 public struct Ray
 {
     Vector3 m_Origin, m_Direction;
     public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-    public Vector3 origin { get => m_Origin; set => m_Origin = value; }
-    public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
+    public Vector3 origin => m_Origin;
+    public Vector3 direction => m_Direction;
 }
 
 public struct Pose
@@ -501,9 +381,4 @@ public static class Random
     static readonly object s_Lock = new object();
     public static float value { get { lock (s_Lock) return s_Rng.Next(0, 16777217) / 16777216f; } }
     public static float Range(float min, float max) => min + (max - min) * value;
-    public static int Range(int min, int max)
-    {
-        if (min == max) return min;
-        lock (s_Lock) return min < max ? s_Rng.Next(min, max) : s_Rng.Next(max + 1, min + 1);
-    }
 }

@@ -6,8 +6,8 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum RigidbodyInterpolation { Interpolate = 1 }
+    public enum CollisionDetectionMode { Continuous = 1 }
 
     public class Rigidbody : Component
     {
@@ -77,14 +77,11 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get => localCenter; set => localCenter = value; }
-        public Vector3 size { get => localSize; set => localSize = value; }
+        public Vector3 center { set => localCenter = value; }
+        public Vector3 size { set => localSize = value; }
     }
 
-    public class SphereCollider : Collider
-    {
-        public float radius { get => localSize.x * 0.5f; set => localSize = Vector3.one * value * 2f; }
-    }
+    public class SphereCollider : Collider { }
 
     public class CapsuleCollider : Collider
     {
@@ -106,8 +103,6 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
         public static bool queriesHitTriggers = true;
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(new Ray(origin, direction), out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 

@@ -8,11 +8,11 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9 }
-    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
-    public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
-    public enum LightShadows { None, Hard, Soft }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum RenderTextureFormat { Default = 7, DefaultHDR = 9 }
+    [Flags] public enum MaterialGlobalIlluminationFlags { RealtimeEmissive = 1 }
+    public enum LightType { Point = 2, Rectangle }
+    public enum LightShadows { None }
 
     public class Shader : Object
     {
@@ -149,7 +149,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -158,7 +157,6 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public Material[] sharedMaterials = new Material[0];
         public bool isVisible => enabled && !destroyed && gameObject.activeInHierarchy;
-        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
 
         public Material sharedMaterial
         {
@@ -166,12 +164,10 @@ namespace UnityEngine
             set => sharedMaterials = new[] { value };
         }
 
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
+        public Material material { set => sharedMaterial = value; }
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
 
     public class Camera : Behaviour
     {
@@ -231,7 +227,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { constantMin = constantMax = curveMultiplier = constant; curve = null; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = max; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -253,13 +248,11 @@ namespace UnityEngine
 
         public class EmissionModule
         {
-            public bool enabled = true;
             public MinMaxCurve rateOverTime = 10f;
         }
 
         public class ShapeModule
         {
-            public bool enabled = true;
             public ParticleSystemShapeType shapeType;
             public Vector3 scale = Vector3.one;
         }
@@ -279,13 +272,13 @@ namespace UnityEngine
     }
 
     public class ParticleSystemRenderer : Renderer { }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, BoxShell = 15, BoxEdge = 16, Rectangle = 18 }
+    public enum ParticleSystemSimulationSpace { Local }
+    public enum ParticleSystemShapeType { BoxEdge = 16 }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
     public struct ScriptableRenderContext { }
 
