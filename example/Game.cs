@@ -244,26 +244,26 @@ public static class Game
     {
         foreach (PlayerControllerB p in Round.allPlayerScripts)
         {
-            p.isInHangarShipRoom = p.isInElevator = Round.shipInnerRoomBounds.bounds.Contains(p.transform.position + Vector3.up * 0.5f);
+            p.isInHangarShipRoom = p.isInElevator = InShipRoom(p);
         }
         Engine.Step(FrameTime);
     }
 
-    // Where the example puts someone, it sets the place flags that the game's entrances and spawns
-    // would; a rift crossing leaves them to the mod. Places: 1 the ship's room, 2 the facility inside, 0 outside.
+    static bool InShipRoom(Component who) => Round.shipInnerRoomBounds.bounds.Contains(who.transform.position + Vector3.up * 0.5f);
+
+    // Where the example puts someone, it sets the inside/outside flags that the game's entrances and
+    // spawns would; a rift crossing leaves them to the mod.
     static void Place(Component who)
     {
-        Vector3 at = who.transform.position + Vector3.up * 0.5f;
-        int zone = Round.shipInnerRoomBounds.bounds.Contains(at) ? 1 : FacilityInside.Contains(at) ? 2 : 0;
+        bool inside = FacilityInside.Contains(who.transform.position + Vector3.up * 0.5f);
         if (who is PlayerControllerB p)
         {
-            p.isInHangarShipRoom = p.isInElevator = zone == 1;
-            p.isInsideFactory = zone == 2;
+            p.isInsideFactory = inside;
         }
         else if (who is EnemyAI e)
         {
-            e.isInsidePlayerShip = zone == 1;
-            e.isOutside = zone != 2;
+            e.isInsidePlayerShip = InShipRoom(e);
+            e.isOutside = !inside;
         }
     }
 
