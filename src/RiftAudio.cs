@@ -287,7 +287,7 @@ public class RiftAudio : MonoBehaviour
             if (voice == null) continue;
 
             var theirs = p != local && p.isPlayerControlled && !p.isPlayerDead && p.gameplayCamera != null;
-            var ownPos = theirs ? p.gameplayCamera.transform.position : voice.transform.position;
+            var ownPos = p.gameplayCamera != null ? p.gameplayCamera.transform.position : voice.transform.position;
             Vector3 heardAt;
             RiftPortal via;
             if (theirs && TryRelay(ownPos, voice.maxDistance, out heardAt, out via))

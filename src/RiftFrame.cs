@@ -63,12 +63,18 @@ public class RiftFrame : MonoBehaviour
     }
 
     // InteractTrigger's onInteract is per instance, so the listener goes on when the frame is
-    // enabled in the level.
+    // enabled in the level, and off when it is disabled.
     private void OnEnable()
     {
         if (gameObject == PortalContent.FrameTemplate) return;
         var trigger = GetComponent<InteractTrigger>();
         if (trigger != null) trigger.onInteract.AddListener(OnInteract);
+    }
+
+    private void OnDisable()
+    {
+        var trigger = GetComponent<InteractTrigger>();
+        if (trigger != null) trigger.onInteract.RemoveListener(OnInteract);
     }
 
     private void Start()

@@ -68,10 +68,12 @@ public class PursuitTests : Level
     public void ANoiseBeforeOneDoorwayLuresAMonsterAtTheOtherThrough()
     {
         Open();
-        Do("enemy thumper 0 0 17", "noise -2 1 0 12", "wait 4");
+        // The crawler hunted the player, who went into the ship by the door: it is not heading for noises.
+        Do("enemy thumper 0 0 17", "enemy crawler 1 0 17 chase", "goto -2 0 0 -90", "noise -2 1 0 12", "wait 4");
         EnemyAI thumper = Monster("thumper");
         Assert.True(thumper.isInsidePlayerShip);
         Near(new Vector3(-2f, 0f, 0f), new Vector3(thumper.destination.x, 0f, thumper.destination.z), 0.1f);
+        Assert.True(Monster("crawler").isInsidePlayerShip);
     }
 
     [Fact]

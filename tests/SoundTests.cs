@@ -61,5 +61,12 @@ public class SoundTests : Level
         Near(Rift.Wall.Mirror(Game.Crewmate.gameplayCamera.transform.position), voice.position);
         Do("crew 4 0 25");
         Near(Game.Crewmate.gameplayCamera.transform.position, voice.position);
+
+        // Dying while carried through, the voice goes back to the crewmate too.
+        Do("crew 4 0 16");
+        Near(Rift.Wall.Mirror(Game.Crewmate.gameplayCamera.transform.position), voice.position);
+        Game.Crewmate.isPlayerDead = true;
+        Do("wait 0.1");
+        Near(Game.Crewmate.gameplayCamera.transform.position, voice.position);
     }
 }

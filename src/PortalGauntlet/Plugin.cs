@@ -357,6 +357,7 @@ namespace PortalGauntlet
             }
             Texture main = material.mainTexture;
             material.shaderKeywords = _foglessTemplate.shaderKeywords;
+            material.EnableKeyword("_DOUBLESIDED_ON");
             material.renderQueue = _foglessTemplate.renderQueue;
             string[] flags = { "_SurfaceType", "_BlendMode", "_EnableFogOnTransparent", "_ZTestTransparent",
                 "_ZTestDepthEqualForOpaque", "_StencilRef", "_StencilWriteMask", "_StencilRefDepth",

@@ -780,7 +780,7 @@ namespace PortalGauntlet
                 Views.Remove(_view);
                 Destroy(_view.gameObject);
             }
-            if (_viewTex != null) _viewTex.Release();
+            if (_viewTex != null) { _viewTex.Release(); Destroy(_viewTex); }
             foreach (var m in _orangeMats) Destroy(m);
             foreach (var m in _cyanMats) Destroy(m);
             if (_screenMat != null) Destroy(_screenMat);

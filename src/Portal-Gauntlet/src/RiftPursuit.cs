@@ -85,7 +85,8 @@ namespace PortalGauntlet
                 Lures.Remove(enemy);
                 return;
             }
-            if (FlatDistance(enemy, DoorSpot(gate)) >= Reach(enemy)) return;
+            Vector3 door = DoorSpot(gate);
+            if (FlatDistance(enemy, door) >= Reach(enemy)) { enemy.SetDestinationToPosition(door); return; }
 
             Lures.Remove(enemy);
             gate.SendThrough(enemy);
