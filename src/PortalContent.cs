@@ -68,18 +68,18 @@ namespace PortalGauntlet
             LethalLib.Modules.NetworkPrefabs.RegisterNetworkPrefab(FrameTemplate);
             Items.RegisterItem(GauntletItemData);
 
-            RegisterUpgrade("Portal Gauntlet", Plugin.KitPrice.Value, FrameTemplate, true,
+            RegisterUpgrade(Plugin.KitName, Plugin.KitPrice.Value, FrameTemplate, true,
                 "Mount the Rift Frame on a ship wall in build mode.\n" +
                 "The Portal Gauntlet is delivered by dropship.\n\n" +
                 "Look at a flat wall and fire. A door opens back to the frame for a short time. Fire again to close it early. Crew, scrap, and monsters can all walk through, and monsters chasing you will follow.\n\n" +
                 "The gauntlet holds 10 charges. Recharge it by interacting with the frame.\n\n");
-            RegisterUpgrade("Rift Stabilizer", Plugin.StabilizerPrice.Value, null, false,
+            RegisterUpgrade(Plugin.StabilizerName, Plugin.StabilizerPrice.Value, null, false,
                 "Holds an open rift for 45 seconds.\n" +
                 "The highest rift upgrade you own is the one that applies.\n\n");
-            RegisterUpgrade("Rift Capacitor", Plugin.CapacitorPrice.Value, null, false,
+            RegisterUpgrade(Plugin.CapacitorName, Plugin.CapacitorPrice.Value, null, false,
                 "Holds an open rift for 60 seconds.\n" +
                 "The highest rift upgrade you own is the one that applies.\n\n");
-            RegisterUpgrade("Rift Anchor", Plugin.AnchorPrice.Value, null, false,
+            RegisterUpgrade(Plugin.AnchorName, Plugin.AnchorPrice.Value, null, false,
                 "Holds an open rift for 90 seconds.\n" +
                 "The highest rift upgrade you own is the one that applies.\n\n");
         }

@@ -110,7 +110,7 @@ namespace PortalGauntlet
             if (round.unlockablesList == null) return false;
             foreach (UnlockableItem unlock in round.unlockablesList.unlockables)
             {
-                if (unlock != null && unlock.unlockableName == "Portal Gauntlet" && unlock.hasBeenUnlockedByPlayer) return true;
+                if (unlock != null && unlock.unlockableName == Plugin.KitName && unlock.hasBeenUnlockedByPlayer) return true;
             }
             return false;
         }
@@ -279,7 +279,7 @@ namespace PortalGauntlet
             StartOfRound round = StartOfRound.Instance;
             if (round == null || !round.IsServer || round.unlockablesList == null) return;
             if (unlockableID < 0 || unlockableID >= round.unlockablesList.unlockables.Count) return;
-            if (round.unlockablesList.unlockables[unlockableID].unlockableName == "Portal Gauntlet")
+            if (round.unlockablesList.unlockables[unlockableID].unlockableName == Plugin.KitName)
             {
                 PortalDelivery.QueueGauntlet();
             }

@@ -42,7 +42,7 @@ public class RiftFrame : MonoBehaviour
     {
         if (gameObject == PortalContent.FrameTemplate || StartOfRound.Instance == null) return;
         var idx = StartOfRound.Instance.unlockablesList.unlockables.FindIndex(
-            u => u != null && u.unlockableName == "Portal Gauntlet");
+            u => u != null && u.unlockableName == Plugin.KitName);
         var ps = GetComponentInChildren<PlaceableShipObject>(true);
         var auto = GetComponent<AutoParentToShip>();
         if (idx >= 0 && ps != null) ps.unlockableID = idx;

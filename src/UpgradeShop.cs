@@ -20,10 +20,10 @@ namespace PortalGauntlet
         public static void Postfix(Terminal __instance)
         {
             Applied.Clear();
-            AddAlias(__instance, StabilizerWord, "Rift Stabilizer");
-            AddAlias(__instance, CapacitorWord, "Rift Capacitor");
-            AddAlias(__instance, AnchorWord, "Rift Anchor");
-            AddAlias(__instance, GauntletWord, "Portal Gauntlet");
+            AddAlias(__instance, StabilizerWord, Plugin.StabilizerName);
+            AddAlias(__instance, CapacitorWord, Plugin.CapacitorName);
+            AddAlias(__instance, AnchorWord, Plugin.AnchorName);
+            AddAlias(__instance, GauntletWord, Plugin.KitName);
             Refresh(__instance);
         }
 
@@ -74,7 +74,7 @@ namespace PortalGauntlet
         public static void Refresh(Terminal terminal)
         {
             if (terminal == null || terminal.terminalNodes == null) return;
-            string[] names = { "Rift Stabilizer", "Rift Capacitor", "Rift Anchor" };
+            string[] names = { Plugin.StabilizerName, Plugin.CapacitorName, Plugin.AnchorName };
             int[] prices = { Plugin.StabilizerPrice.Value, Plugin.CapacitorPrice.Value, Plugin.AnchorPrice.Value };
 
             // Each unit is discounted by the price of the dearest unit owned before it in the list.
@@ -148,10 +148,10 @@ namespace PortalGauntlet
             if (added <= 0 || added > text.Length) return;
 
             string typed = text.Substring(text.Length - added);
-            string rewritten = Stabilizer.Replace(typed, "stabilizer");
-            rewritten = Capacitor.Replace(rewritten, "capacitor");
-            rewritten = Anchor.Replace(rewritten, "anchor");
-            rewritten = Gauntlet.Replace(rewritten, "gauntlet");
+            string rewritten = Stabilizer.Replace(typed, UpgradeShop.StabilizerWord);
+            rewritten = Capacitor.Replace(rewritten, UpgradeShop.CapacitorWord);
+            rewritten = Anchor.Replace(rewritten, UpgradeShop.AnchorWord);
+            rewritten = Gauntlet.Replace(rewritten, UpgradeShop.GauntletWord);
             if (rewritten == typed) return;
 
             string full = text.Substring(0, text.Length - added) + rewritten;
