@@ -78,14 +78,14 @@ public class GauntletItem : GrabbableObject
             return;
         }
 
-        if (!PortalAim.TryGetWall(playerHeldBy, out var surface, out var normal, out var vertical))
+        if (!PortalAim.TryGetWall(playerHeldBy, out var surface, out var normal, out var insideFactory))
         {
             Fizzle();
             return;
         }
 
         int userIndex = System.Array.IndexOf(start.allPlayerScripts, playerHeldBy);
-        PortalNet.RequestOpenServerRpc(surface, normal, vertical, userIndex, NetworkObjectId);
+        PortalNet.RequestOpenServerRpc(surface, normal, insideFactory, userIndex, NetworkObjectId);
     }
 
     public override void SetControlTipsForItem()

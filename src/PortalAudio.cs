@@ -179,9 +179,9 @@ public static class PortalAudio
             float t = i / (float)Rate;
             lp = LowPass(lp, Noise(random), 3000f);
             // Falling square tone.
-            float rack = Mathf.Sign(Mathf.Sin(Tau * Mathf.Lerp(150f, 70f, t / duration) * t)) * 0.25f;
+            float square = Mathf.Sign(Mathf.Sin(Tau * Mathf.Lerp(150f, 70f, t / duration) * t)) * 0.25f;
             float flutter = Mathf.PerlinNoise(t * 60f, 0.5f) > 0.4f ? 1.0f : 0.25f;
-            data[i] = (lp * 1.3f + rack) * flutter * Mathf.Exp(-t * 7f) * Mathf.Clamp01(t / 0.010f);
+            data[i] = (lp * 1.3f + square) * flutter * Mathf.Exp(-t * 7f) * Mathf.Clamp01(t / 0.010f);
         }
         return Finish("RiftFizzle", data, 0.60f);
     }

@@ -35,10 +35,10 @@ namespace PortalGauntlet
             }
             if (_shader == null)
             {
-                MeshRenderer shipMaterial = UnityEngine.Object.FindObjectOfType<MeshRenderer>();
-                if (shipMaterial != null && shipMaterial.sharedMaterial != null)
+                MeshRenderer shipRenderer = UnityEngine.Object.FindObjectOfType<MeshRenderer>();
+                if (shipRenderer != null && shipRenderer.sharedMaterial != null)
                 {
-                    _shader = shipMaterial.sharedMaterial.shader;
+                    _shader = shipRenderer.sharedMaterial.shader;
                 }
             }
             if (_shader == null)
@@ -271,13 +271,13 @@ namespace PortalGauntlet
                 float length = Vector2.Distance(a, b);
                 for (int p = 0; p < pieces; p++)
                 {
-                    float time = (p + 0.5f) / pieces;
-                    Vector2 centre = Vector2.Lerp(a, b, time);
+                    float fraction = (p + 0.5f) / pieces;
+                    Vector2 centre = Vector2.Lerp(a, b, fraction);
                     // A little longer than its share, so neighbouring pieces overlap.
                     float extent = length / pieces + 0.004f;
                     Vector3 scale = longEdge ? D(0.06f, extent, 0.06f) : D(extent, 0.06f, 0.06f);
                     Track(Part(root, "Rim" + c + "_" + p, PrimitiveType.Cube, D(centre.x, centre.y, 0f), scale, _orange, false), orange);
-                    orangePhase.Add((travelled + time * length) / cycle);
+                    orangePhase.Add((travelled + fraction * length) / cycle);
                 }
                 travelled += length;
             }

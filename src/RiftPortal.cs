@@ -92,15 +92,15 @@ namespace PortalGauntlet
             // each face gets its own material so the faces can glow independently
             foreach (var face in _orange)
             {
-                var sharedMaterial = new Material(face.sharedMaterial);
-                face.sharedMaterial = sharedMaterial;
-                _orangeMats.Add(sharedMaterial);
+                var own = new Material(face.sharedMaterial);
+                face.sharedMaterial = own;
+                _orangeMats.Add(own);
             }
             foreach (var face in _cyan)
             {
-                var sharedMaterial = new Material(face.sharedMaterial);
-                face.sharedMaterial = sharedMaterial;
-                _cyanMats.Add(sharedMaterial);
+                var own = new Material(face.sharedMaterial);
+                face.sharedMaterial = own;
+                _cyanMats.Add(own);
             }
 
             var rb = gameObject.AddComponent<Rigidbody>();

@@ -43,15 +43,15 @@ namespace PortalGauntlet
         static void AddAlias(Terminal terminal, string alias, string unlockName)
         {
             if (terminal == null || terminal.terminalNodes == null || Find(terminal, alias) != null) return;
-            string lt = KeywordFor(unlockName);
-            TerminalKeyword canonical = Find(terminal, lt);
-            if (canonical == null) { Plugin.Log.LogWarning("Store alias '" + alias + "': no keyword " + lt); return; }
+            string canonicalWord = KeywordFor(unlockName);
+            TerminalKeyword canonical = Find(terminal, canonicalWord);
+            if (canonical == null) { Plugin.Log.LogWarning("Store alias '" + alias + "': no keyword " + canonicalWord); return; }
 
-            TerminalKeyword a = ScriptableObject.CreateInstance<TerminalKeyword>();
-            a.name = "PortalGauntlet_" + alias;
-            a.word = alias;
-            a.isVerb = false;
-            a.defaultVerb = canonical.defaultVerb;
+            TerminalKeyword aliasKeyword = ScriptableObject.CreateInstance<TerminalKeyword>();
+            aliasKeyword.name = "PortalGauntlet_" + alias;
+            aliasKeyword.word = alias;
+            aliasKeyword.isVerb = false;
+            aliasKeyword.defaultVerb = canonical.defaultVerb;
             foreach (TerminalKeyword v in terminal.terminalNodes.allKeywords)
             {
                 if (v == null || !v.isVerb || v.compatibleNouns == null) continue;
@@ -59,14 +59,14 @@ namespace PortalGauntlet
                 {
                     if (cn == null || cn.noun != canonical) continue;
                     var verbNouns = new List<CompatibleNoun>(v.compatibleNouns);
-                    verbNouns.Add(new CompatibleNoun(a, cn.result));
+                    verbNouns.Add(new CompatibleNoun(aliasKeyword, cn.result));
                     v.compatibleNouns = verbNouns.ToArray();
-                    if (a.defaultVerb == null) a.defaultVerb = v;
+                    if (aliasKeyword.defaultVerb == null) aliasKeyword.defaultVerb = v;
                     break;
                 }
             }
             var nouns = new List<TerminalKeyword>(terminal.terminalNodes.allKeywords);
-            nouns.Add(a);
+            nouns.Add(aliasKeyword);
             terminal.terminalNodes.allKeywords = nouns.ToArray();
             Plugin.Log.LogInfo("Store alias '" + alias + "' -> " + canonical.word);
         }
