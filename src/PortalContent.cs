@@ -184,7 +184,7 @@ namespace PortalGauntlet
             placeable.AllowPlacementOnCounters = false;
             placeable.overrideWallOffset = true;
             placeable.wallOffset = 0.08f;
-            placeable.yOffset = 1.8000001f;
+            placeable.yOffset = PortalVisuals.FrameHalfHeight;
 
             AutoParentToShip parent = root.AddComponent<AutoParentToShip>();
             parent.overrideOffset = true;

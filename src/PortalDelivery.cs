@@ -99,7 +99,7 @@ namespace PortalGauntlet
             {
                 // Dead holders do not count.
                 if (holder.isPlayerDead || !holder.isPlayerControlled) return false;
-                return holder.ItemSlots != null && Array.IndexOf(holder.ItemSlots, (GrabbableObject)gauntlet) >= 0;
+                return holder.ItemSlots != null && Array.IndexOf(holder.ItemSlots, gauntlet) >= 0;
             }
 
             return gauntlet.isInShipRoom || gauntlet.isInElevator;
@@ -152,7 +152,7 @@ namespace PortalGauntlet
             bool onDropship = dropship != null && dropship.shipLanded;
             if (onDropship)
             {
-                position = dropship.transform.position + UnityEngine.Vector3.up * 1.4f
+                position = dropship.transform.position + Vector3.up * 1.4f
                     + dropship.transform.forward * 1.2f;
             }
             else
@@ -181,10 +181,10 @@ namespace PortalGauntlet
             }
 
             RaycastHit ground;
-            if (Physics.Raycast(position + UnityEngine.Vector3.up * 0.5f, UnityEngine.Vector3.down, out ground, 8f,
+            if (Physics.Raycast(position + Vector3.up * 0.5f, Vector3.down, out ground, 8f,
                 2305, QueryTriggerInteraction.Ignore))
             {
-                position = ground.point + UnityEngine.Vector3.up * 0.35f;
+                position = ground.point + Vector3.up * 0.35f;
             }
 
             Transform parent = onDropship ? null : elevator;
@@ -272,8 +272,8 @@ namespace PortalGauntlet
         public static void Postfix(int unlockableID)
         {
             // Belt and braces against a redone RPC in the same frame.
-            if (UnityEngine.Time.frameCount == _lastQueuedFrame && unlockableID == _lastQueuedId) return;
-            _lastQueuedFrame = UnityEngine.Time.frameCount;
+            if (Time.frameCount == _lastQueuedFrame && unlockableID == _lastQueuedId) return;
+            _lastQueuedFrame = Time.frameCount;
             _lastQueuedId = unlockableID;
 
             StartOfRound round = StartOfRound.Instance;

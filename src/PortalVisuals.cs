@@ -158,24 +158,23 @@ namespace PortalGauntlet
             Warm();
             float[] knuckles = { -0.0345f, -0.0115f, 0.0115f, 0.0345f };
             float[] lengths = { 0.046f, 0.052f, 0.048f, 0.038f };
-            Material plate = _plate;
 
             Part(root, "Bracer", PrimitiveType.Cylinder, new Vector3(0.0f, -0.165f, 0.02f), new Vector3(0.132f, 0.075f, 0.112f), _metal, false);
             Part(root, "BracerTaper", PrimitiveType.Cylinder, new Vector3(0.0f, -0.086f, 0.02f), new Vector3(0.12f, 0.012f, 0.1f), _metal, false);
-            Part(root, "BracerPlate", PrimitiveType.Cube, new Vector3(0.0f, -0.165f, -0.036f), new Vector3(0.07f, 0.12f, 0.012f), plate, false);
+            Part(root, "BracerPlate", PrimitiveType.Cube, new Vector3(0.0f, -0.165f, -0.036f), new Vector3(0.07f, 0.12f, 0.012f), _plate, false);
             Part(root, "BracerLineL", PrimitiveType.Cube, new Vector3(-0.024f, -0.165f, -0.0425f), new Vector3(0.007f, 0.1f, 0.003f), _orange, false);
             Part(root, "BracerLineR", PrimitiveType.Cube, new Vector3(0.024f, -0.165f, -0.0425f), new Vector3(0.007f, 0.1f, 0.003f), _orange, false);
             Part(root, "Pip", PrimitiveType.Cube, new Vector3(0.0f, -0.200f, -0.043f), new Vector3(0.018f, 0.018f, 0.004f), _cyan, false);
-            Part(root, "BracerEnd", PrimitiveType.Cylinder, new Vector3(0.0f, -0.240f, 0.02f), new Vector3(0.14f, 0.008f, 0.12f), plate, false);
+            Part(root, "BracerEnd", PrimitiveType.Cylinder, new Vector3(0.0f, -0.240f, 0.02f), new Vector3(0.14f, 0.008f, 0.12f), _plate, false);
 
             Part(root, "Wrist", PrimitiveType.Cylinder, new Vector3(0.0f, -0.074f, 0.02f), new Vector3(0.124f, 0.007f, 0.104f), _orange, false);
-            Part(root, "WristJoint", PrimitiveType.Cylinder, new Vector3(0.0f, -0.055f, 0.021f), new Vector3(0.100f, 0.016f, 0.082f), plate, false);
+            Part(root, "WristJoint", PrimitiveType.Cylinder, new Vector3(0.0f, -0.055f, 0.021f), new Vector3(0.100f, 0.016f, 0.082f), _plate, false);
 
             Part(root, "Palm", PrimitiveType.Cube, new Vector3(0.0f, 0.012f, 0.017f), new Vector3(0.094f, 0.108f, 0.056f), _metal, false);
-            Part(root, "BackPlate", PrimitiveType.Cube, new Vector3(0.0f, 0.014f, -0.016f), new Vector3(0.080f, 0.090f, 0.012f), plate, false);
+            Part(root, "BackPlate", PrimitiveType.Cube, new Vector3(0.0f, 0.014f, -0.016f), new Vector3(0.080f, 0.090f, 0.012f), _plate, false);
             Part(root, "Core", PrimitiveType.Sphere, new Vector3(0.0f, 0.014f, -0.024f), new Vector3(0.036f, 0.036f, 0.018f), _cyan, false);
             PartRotated(root, "CoreRing", PrimitiveType.Cylinder, new Vector3(0.0f, 0.014f, -0.023f), Quaternion.Euler(90f, 0f, 0f), new Vector3(0.050f, 0.003f, 0.050f), _orange);
-            Part(root, "KnuckleGuard", PrimitiveType.Cube, new Vector3(0.0f, 0.077f, 0.012f), new Vector3(0.098f, 0.022f, 0.062f), plate, false);
+            Part(root, "KnuckleGuard", PrimitiveType.Cube, new Vector3(0.0f, 0.077f, 0.012f), new Vector3(0.098f, 0.022f, 0.062f), _plate, false);
             Part(root, "Knuckle", PrimitiveType.Cube, new Vector3(0.0f, 0.077f, -0.0205f), new Vector3(0.094f, 0.007f, 0.003f), _orange, false);
 
             if (withFingers)
@@ -185,7 +184,7 @@ namespace PortalGauntlet
                     Finger(root, "Finger" + (i + 1), new Vector3(knuckles[i], 0.088f, 0.020f), lengths[i]);
                 }
                 PartRotated(root, "ThumbBase", PrimitiveType.Cube, new Vector3(-0.056f, 0.0f, 0.032f), Quaternion.Euler(0f, 0f, 38f), new Vector3(0.025f, 0.048f, 0.026f), _metal);
-                PartRotated(root, "ThumbTip", PrimitiveType.Cube, new Vector3(-0.076f, 0.032f, 0.042f), Quaternion.Euler(22f, 0f, 22f), new Vector3(0.022f, 0.036f, 0.023f), plate);
+                PartRotated(root, "ThumbTip", PrimitiveType.Cube, new Vector3(-0.076f, 0.032f, 0.042f), Quaternion.Euler(22f, 0f, 22f), new Vector3(0.022f, 0.036f, 0.023f), _plate);
                 PartRotated(root, "TipThumb", PrimitiveType.Cube, new Vector3(-0.083f, 0.049f, 0.049f), Quaternion.Euler(22f, 0f, 22f), new Vector3(0.022f, 0.007f, 0.024f), _orange);
             }
         }

@@ -8,7 +8,7 @@ namespace PortalGauntlet
     // One end of a pair of rifts: an open doorway you walk through. A camera placed behind the
     // other end renders into a texture that this end's screen shows, so the doorway gives a
     // real picture of where you're going.
-    public partial class RiftPortal : MonoBehaviour
+    public class RiftPortal : MonoBehaviour
     {
         public RiftPortal Other;
         public bool ShipSide;
@@ -126,7 +126,7 @@ namespace PortalGauntlet
             _strain.Play();
 
             const int textureHeight = 1024;
-            int textureWidth = Mathf.RoundToInt(textureHeight * 0.98f / 1.98f);
+            int textureWidth = Mathf.RoundToInt(textureHeight * PortalVisuals.ScreenWidth / PortalVisuals.ScreenHeight);
             _viewTex = new RenderTexture(textureWidth, textureHeight, 24, RenderTextureFormat.DefaultHDR);
             _viewTex.name = "RiftView";
             _viewTex.Create();
@@ -292,14 +292,13 @@ namespace PortalGauntlet
             if (Time.time >= _dropUntil && Random.value < Time.deltaTime * Mathf.Lerp(0.6f, 7f, urgency))
                 _dropUntil = Time.time + Random.Range(0.04f, 0.05f + 0.1f * urgency);
             _dropLevel = Mathf.MoveTowards(_dropLevel, Time.time < _dropUntil ? 0.2f : 1f, Time.deltaTime * 30f);
-            float drop = _dropLevel;
-            _hum.volume = baseVolume * Mathf.Lerp(0.85f, 0.45f, urgency) * (0.6f + 0.4f * throb) * drop;
+            _hum.volume = baseVolume * Mathf.Lerp(0.85f, 0.45f, urgency) * (0.6f + 0.4f * throb) * _dropLevel;
             _hum.pitch = basePitch * Mathf.Lerp(1f, 0.86f, urgency) + 0.025f * Mathf.Sin(t * 5.3f) * urgency;
             if (_strain != null)
             {
                 float ramp = Mathf.Clamp01((5f - left) / 0.6f);
                 _strain.volume = (0.18f + 0.42f * throb)
-                    * Mathf.Lerp(0.55f, 1f, urgency) * ramp * open * drop;
+                    * Mathf.Lerp(0.55f, 1f, urgency) * ramp * open * _dropLevel;
                 _strain.pitch = Mathf.Lerp(0.95f, 1.22f, urgency) + 0.03f * Mathf.Sin(t * 11f) * urgency;
             }
         }
@@ -563,7 +562,7 @@ namespace PortalGauntlet
                 if (setShape == null || setSize == null || _setIntensity == null)
                     throw new System.MissingMethodException("HDRP area light methods not found");
                 setShape.Invoke(_glowData, new object[] { System.Enum.Parse(shapeType, "RectangleArea") });
-                var size = new Vector2(0.98f, 1.98f) * 1.5f;
+                var size = new Vector2(PortalVisuals.ScreenWidth, PortalVisuals.ScreenHeight) * PortalVisuals.DoorScale;
                 setSize.Invoke(_glowData, new object[] { size });
                 _lumenUnit = System.Enum.Parse(unitType, "Lumen");
                 _setIntensity.Invoke(_glowData, new object[] { GlowLumens, _lumenUnit });
